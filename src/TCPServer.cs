@@ -1,0 +1,124 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Utils;
+using ZKServer;
+
+namespace ZKServer
+{
+	public class TCPServer
+	{
+		IPEndPoint ipe;
+		Socket serverSocket;
+		Thread _listenningthread;
+
+		public delegate void MessageEventHandler(object sender, MessageEventArgs e);
+
+		public event  MessageEventHandler MessageReceived ;
+
+		public void OnMessageReceived(Object sender, MessageEventArgs e)
+		{
+			if (MessageReceived != null)
+				MessageReceived(sender, e);
+		}
+
+		public TCPServer()
+		{
+			ipe = new IPEndPoint(IPAddress.Any,4368);
+		}
+		public TCPServer(int port)
+		{
+			ipe = new IPEndPoint(IPAddress.Any,port);
+		}
+
+		private void  Listenning()
+		{
+			try
+			{
+				while(true)
+				{
+					Socket client = serverSocket.Accept();
+					byte [] data = Recv(client);
+					if(data != null)
+					{
+						_Recorod_ record = AttLog.Parse(data);
+						record.client = ((IPEndPoint)client.RemoteEndPoint).Address.ToString();
+						OnMessageReceived(this,new MessageEventArgs(record));
+					}
+				}
+			}
+			catch(Exception e)
+			{
+				LogUtils.log("err.log",e.Message);
+			}
+		}
+
+		public void  Stop()
+		{
+			serverSocket.Close();
+			_listenningthread.Abort();
+			serverSocket = null;
+		}
+	    
+		public bool  Start(int clientNum)
+		{	
+			serverSocket = new Socket(ipe.AddressFamily,SocketType.Stream,ProtocolType.Tcp);
+			if(serverSocket == null)
+				return false; 
+			serverSocket.Bind(ipe);
+			if(clientNum == 0)
+				serverSocket.Listen(20); 
+			else
+				serverSocket.Listen(clientNum); 
+			try
+			{
+				_listenningthread = new Thread(new ThreadStart(Listenning));
+				_listenningthread.Start();
+			}
+			catch(Exception e)
+			{
+				LogUtils.log("err.log",e.Message);
+				return false;
+			}
+
+			return true;
+		}
+
+		public byte[] Recv(Socket client)
+		{
+			byte[] buffer;
+			try
+			{
+				int totalLength = 0;
+				int length = 0;
+                
+				byte[] data = new byte[8900];
+				length = client.Receive(data, 0,4, SocketFlags.None); 
+				totalLength += length;
+				length = client.Receive(data,4, 2 , SocketFlags.None); 
+				totalLength += length;
+
+				length = client.Receive(data,6, 5 , SocketFlags.None);
+				totalLength += length;
+				length = client.Receive(data,11,8193 , SocketFlags.None);
+				totalLength += length;
+				buffer = new byte[totalLength];
+				Array.Copy(data,0,buffer,0,totalLength);
+
+				byte[] ret_code = new byte[4];
+				ret_code[0] = 4;
+				LogUtils.log("ret.log","send ret");
+				client.Send(ret_code);
+				client.Send(ret_code);
+			}
+			catch(Exception e)
+			{
+				LogUtils.log("err.log",e.Message);
+				return null;
+			}
+
+			return buffer;
+		}
+	}
+}
