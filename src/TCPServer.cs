@@ -39,12 +39,23 @@ namespace ZKServer
 				while(true)
 				{
 					Socket client = serverSocket.Accept();
-					byte [] data = Recv(client);
-					if(data != null)
+					try
 					{
-						_Recorod_ record = AttLog.Parse(data);
-						record.client = ((IPEndPoint)client.RemoteEndPoint).Address.ToString();
-						OnMessageReceived(this,new MessageEventArgs(record));
+						byte [] data = Recv(client);
+						if(data != null)
+						{
+							_Recorod_ record = AttLog.Parse(data);
+							record.client = ((IPEndPoint)client.RemoteEndPoint).Address.ToString();
+							OnMessageReceived(this,new MessageEventArgs(record));
+						}
+					}
+					catch(Exception e)
+					{
+						LogUtils.log("err.log",e.Message);
+					}
+					finally
+					{
+						client.Close();
 					}
 				}
 			}

@@ -62,6 +62,8 @@ namespace ZKServer.Tests
 				byte[] ack = new byte[8];
 				for(int n = 0; n < 8; )
 					n += s.Receive(ack, n, 8 - n, SocketFlags.None);
+				// then the server closes the connection
+				Assert.Equal(0, s.Receive(new byte[1]));
 				return ack;
 			}
 		}
@@ -81,10 +83,17 @@ namespace ZKServer.Tests
 		{
 			TCPServer server = new TCPServer(14301);
 			MessageEventArgs received = null;
-			server.MessageReceived += (sender, e) => received = e;
+			server.MessageReceived += (sender, e) =>
+			{
+				if(e.record.attlog == null)
+					throw new InvalidOperationException("no logs");
+				received = e;
+			};
 			Assert.True(server.Start(0));
 			try
 			{
+				// a handler that throws leaves the server accepting
+				Terminal.Push(14301, Terminal.Build(5, 2, 41, w => w.Write(new byte[40])));
 				// the second PIN2 fills all 24 bytes: the verified byte after it must not join it
 				byte[] ack = Terminal.Push(14301, Terminal.Build(7, 2, 81, w =>
 				{
