@@ -105,14 +105,15 @@ namespace ZKServer
 				int length = 0;
                 
 				byte[] data = new byte[8900];
-				length = client.Receive(data, 0,4, SocketFlags.None); 
+				length = Recv(client, data, 0, 4);
 				totalLength += length;
-				length = client.Receive(data,4, 2 , SocketFlags.None); 
+				length = Recv(client, data, 4, 2);
 				totalLength += length;
 
-				length = client.Receive(data,6, 5 , SocketFlags.None);
+				length = Recv(client, data, 6, 5);
 				totalLength += length;
-				length = client.Receive(data,11,8193 , SocketFlags.None);
+				// the length at byte 7 counts the type byte and the records after it
+				length = Recv(client, data, 11, Math.Min(BitConverter.ToInt32(data, 7), 8193));
 				totalLength += length;
 				buffer = new byte[totalLength];
 				Array.Copy(data,0,buffer,0,totalLength);
@@ -130,6 +131,16 @@ namespace ZKServer
 			}
 
 			return buffer;
+		}
+
+		// Receive may return fewer bytes than asked: read until size bytes are in or the client closes
+		int Recv(Socket client, byte[] data, int offset, int size)
+		{
+			int total = 0;
+			int length;
+			while(total < size && (length = client.Receive(data, offset + total, size - total, SocketFlags.None)) > 0)
+				total += length;
+			return total;
 		}
 	}
 }

@@ -51,14 +51,18 @@ namespace ZKServer.Tests
 			return string.Join(" ", log.PIN, log.PIN2, log.time.ToString("yyyy-MM-dd HH:mm:ss"), log.status, log.verified, log.workcode);
 		}
 
-		// sends one push to 127.0.0.1 and returns the acknowledgement
+		// sends one push to 127.0.0.1 in three parts, as TCP may deliver it, and returns the acknowledgement
 		public static byte[] Push(int port, byte[] push)
 		{
 			using(Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
 			{
 				s.ReceiveTimeout = 5000;
 				s.Connect(IPAddress.Loopback, port);
-				s.Send(push);
+				s.Send(push, 0, 3, SocketFlags.None);
+				Thread.Sleep(100);
+				s.Send(push, 3, 37, SocketFlags.None);
+				Thread.Sleep(100);
+				s.Send(push, 40, push.Length - 40, SocketFlags.None);
 				byte[] ack = new byte[8];
 				for(int n = 0; n < 8; )
 					n += s.Receive(ack, n, 8 - n, SocketFlags.None);
