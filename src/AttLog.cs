@@ -122,6 +122,7 @@ namespace ZKServer
 			}
 			catch(Exception e)
 			{
+				liCmd.attlog = null;
 				System.IO.StreamWriter sw;
 				sw = new System.IO.StreamWriter("err.log",true,System.Text.Encoding.Default);
 				sw.Write("error ="+e.Message+"\r\n");
