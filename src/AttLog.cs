@@ -9,12 +9,12 @@ namespace ZKServer
 		public DateTime time;
 		public int status;
 		public int verified;
-		public byte resevered_1;
-		public byte resevered_2;
+		public byte reserved_1;
+		public byte reserved_2;
 		public int workcode;
 	}
 
-	public struct _Recorod_
+	public struct _Record_
 	{
 		public _AttLog_[] attlog;
 		public int deviceid;
@@ -51,9 +51,9 @@ namespace ZKServer
 			return dt;
 		}
 
-		public static _Recorod_ Parse(byte[] buf)
+		public static _Record_ Parse(byte[] buf)
 		{
-			_Recorod_ liCmd= new _Recorod_();
+			_Record_ liCmd= new _Record_();
 			try
 			{
 				int session= BitConverter.ToInt32(buf,0);

@@ -5,8 +5,8 @@ namespace ZKServer
 {
 	public class MessageEventArgs : EventArgs
 	{
-		public _Recorod_ record;
-		public MessageEventArgs(_Recorod_ record)
+		public _Record_ record;
+		public MessageEventArgs(_Record_ record)
 		{
 			this.record= record;
 		}

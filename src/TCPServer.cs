@@ -44,7 +44,7 @@ namespace ZKServer
 						byte [] data = Recv(client);
 						if(data != null)
 						{
-							_Recorod_ record = AttLog.Parse(data);
+							_Record_ record = AttLog.Parse(data);
 							record.client = ((IPEndPoint)client.RemoteEndPoint).Address.ToString();
 							OnMessageReceived(this,new MessageEventArgs(record));
 						}
