@@ -11,7 +11,7 @@ namespace ZKServer
 	{
 		IPEndPoint ipe;
 		Socket serverSocket;
-		Thread _listenningthread;
+		Thread _listeningthread;
 
 		public delegate void MessageEventHandler(object sender, MessageEventArgs e);
 
@@ -32,7 +32,7 @@ namespace ZKServer
 			ipe = new IPEndPoint(IPAddress.Any,port);
 		}
 
-		private void  Listenning()
+		private void  Listening()
 		{
 			try
 			{
@@ -68,7 +68,7 @@ namespace ZKServer
 		public void  Stop()
 		{
 			serverSocket.Close();
-			_listenningthread.Abort();
+			_listeningthread.Abort();
 			serverSocket = null;
 		}
 	    
@@ -84,8 +84,8 @@ namespace ZKServer
 				serverSocket.Listen(clientNum); 
 			try
 			{
-				_listenningthread = new Thread(new ThreadStart(Listenning));
-				_listenningthread.Start();
+				_listeningthread = new Thread(new ThreadStart(Listening));
+				_listeningthread.Start();
 			}
 			catch(Exception e)
 			{
