@@ -67,8 +67,9 @@ namespace ZKServer
 
 		public void  Stop()
 		{
-			serverSocket.Close();
 			_listeningthread.Abort();
+			_listeningthread.Join();
+			serverSocket.Close();
 			serverSocket = null;
 		}
 	    
